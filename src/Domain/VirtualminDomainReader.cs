@@ -1,0 +1,40 @@
+using System;
+using System.Linq;
+
+namespace Renrelia.Hostpanel.Plugins.Virtualmin.Domain;
+
+/// <summary>
+/// Builds a <see cref="VirtualminDomain"/> from one block of <c>list-domains --multiline</c> output. Usage and limits
+/// are the Virtualmin server's figures.
+/// </summary>
+internal static class VirtualminDomainReader
+{
+    public static VirtualminDomain Read(VirtualminEntry entry)
+    {
+        // Usage figures are already bytes (factor 1). The disk limit is in blocks, so 500 becomes
+        // 512000 bytes.
+        var usedBytes = VirtualminFigures.Figure(entry.First("server_byte_quota_used"), 1, allowZero: true);
+        return new VirtualminDomain(
+            Name: entry.Name.ToLowerInvariant(),
+            PlanName: entry.First("plan"),
+            IsDisabled: IsOn(entry.First("disabled")),
+            DiskUsedBytes: usedBytes,
+            DiskLimitBytes: VirtualminFigures.Figure(entry.First("server_block_quota"), 1024, allowZero: false),
+            BandwidthUsedBytes: VirtualminFigures.Figure(entry.First("bandwidth_byte_usage"), 1, allowZero: true),
+            BandwidthLimitBytes: VirtualminFigures.Figure(entry.First("bandwidth_byte_limit"), 1, allowZero: false),
+            OwnerName: entry.First("username"),
+            MailboxesLimit: VirtualminFigures.Count(entry.First("maximum_mailboxes")),
+            DatabasesLimit: VirtualminFigures.Count(entry.First("maximum_databases")),
+            DomainsLimit: VirtualminFigures.Count(entry.First("maximum_sub-servers")));
+    }
+
+    /// <summary>
+    /// A missing or blank value means enabled. Only "no", "false" and "0", in any case, count as
+    /// off. Any other text, such as "yes" or a reason, means disabled. The value is not trimmed, so
+    /// " no" counts as on.
+    /// </summary>
+    private static bool IsOn(string? value) =>
+        !string.IsNullOrWhiteSpace(value) && !OffWords.Contains(value, StringComparer.OrdinalIgnoreCase);
+
+    private static readonly string[] OffWords = { "no", "false", "0", };
+}
