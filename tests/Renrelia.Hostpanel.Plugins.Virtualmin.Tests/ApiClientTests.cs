@@ -89,8 +89,8 @@ public sealed class ApiClientTests
         time.Advance(VirtualminApiClient.HeadersTimeout);
         time.Advance(TimeSpan.FromSeconds(1));
 
-        Assert.Equal(VirtualminFailureKind.TimedOut, (await Assert.ThrowsAsync<VirtualminPanelException>(() => headers)).Kind);
-        var late = await Assert.ThrowsAsync<VirtualminPanelException>(() => body);
+        Assert.Equal(VirtualminFailureKind.TimedOut, (await Assert.ThrowsAsync<VirtualminPanelException>(() => headers.WaitAsync(TimeSpan.FromSeconds(10)))).Kind);
+        var late = await Assert.ThrowsAsync<VirtualminPanelException>(() => body.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal((VirtualminFailureKind.TimedOut, 200), (late.Kind, late.Status));
     }
 

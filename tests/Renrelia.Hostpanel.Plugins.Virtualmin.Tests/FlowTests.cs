@@ -43,7 +43,9 @@ public sealed class FlowTests
         Assert.Equal(PanelActionResult.AlreadyDone(), await plugin.SuspendAccountAsync(new(panel.Server, bob.Service, "why"), None));
         await plugin.UnsuspendAccountAsync(bob, None);
         Assert.Equal(PanelActionResult.AlreadyDone(), await plugin.UnsuspendAccountAsync(bob, None));
-        Assert.Equal(PanelActionResult.AlreadyDone(), await plugin.ChangePackageAsync(new(panel.Server, bob.Service, new("starter"), new Dictionary<string, string>()), None));
+        var limits = new PanelChangePackageContext(panel.Server, bob.Service, new("starter"), new Dictionary<string, string> { ["diskQuotaMb"] = "5", ["bandwidthMb"] = "5" });
+        Assert.Equal(PanelActionResult.Done(), await plugin.ChangePackageAsync(limits, None));
+        Assert.Equal(PanelActionResult.AlreadyDone(), await plugin.ChangePackageAsync(limits, None));
         Assert.Equal(PanelActionResult.Refused(PanelRefusalReason.WeakPassword), await plugin.ChangePasswordAsync(new(panel.Server, bob.Service, ""), None));
         await plugin.TerminateAccountAsync(new(panel.Server, bob.Service), None);
         Assert.Equal(PanelActionResult.AlreadyDone(), await plugin.TerminateAccountAsync(new(panel.Server, bob.Service), None));
@@ -98,7 +100,7 @@ public sealed class FlowTests
             pages.Add(await panel.Plugin.ListAccountsAsync(new(panel.Server, PanelAccountLevel.Reseller, cursor), None));
             cursor = pages[^1].NextCursor;
         }
-        while (cursor is not null);
+        while (cursor is not null && pages.Count < 4);
 
         Assert.Equal([100, 100, 50], pages.Select(page => page.Accounts.Count));
         Assert.Equal(["d099.example", "d199.example", null], pages.Select(page => page.NextCursor));
