@@ -22,27 +22,17 @@ internal sealed class VirtualminDirectory
     /// <summary>The domain of that name, or null when the panel has none.</summary>
     public async Task<VirtualminDomain?> FindDomainAsync(VirtualminEndpoint endpoint, string domain, CancellationToken ct)
     {
-        var command = VirtualminCommands.FindDomain(domain);
-        var reply = await _api.SendAsync(endpoint, command, ct).ConfigureAwait(false);
-        if (!reply.Succeeded)
-        {
-            return VirtualminNoMatch.IsNoDomain(reply.Error, domain) ? null : throw Refused(command);
-        }
-
-        return reply.Entries.Select(VirtualminDomainReader.Read).FirstOrDefault(found => found.Name == domain);
+        var reply = await SendReadAsync(endpoint, VirtualminCommands.FindDomain(domain), error => VirtualminNoMatch.IsNoDomain(error, domain), ct)
+            .ConfigureAwait(false);
+        return reply?.Entries.Select(VirtualminDomainReader.Read).FirstOrDefault(found => found.Name == domain);
     }
 
     /// <summary>The user's top-level domain, or null when the user owns none.</summary>
     public async Task<VirtualminDomain?> FindByUsernameAsync(VirtualminEndpoint endpoint, string username, CancellationToken ct)
     {
-        var command = VirtualminCommands.FindDomainsOfUser(username);
-        var reply = await _api.SendAsync(endpoint, command, ct).ConfigureAwait(false);
-        if (!reply.Succeeded)
-        {
-            return VirtualminNoMatch.IsNoUser(reply.Error, username) ? null : throw Refused(command);
-        }
-
-        return reply.Entries.Select(VirtualminDomainReader.Read).FirstOrDefault();
+        var reply = await SendReadAsync(endpoint, VirtualminCommands.FindDomainsOfUser(username), error => VirtualminNoMatch.IsNoUser(error, username), ct)
+            .ConfigureAwait(false);
+        return reply?.Entries.Select(VirtualminDomainReader.Read).FirstOrDefault();
     }
 
     public async Task<IReadOnlyList<VirtualminDomain>> FindDomainsAsync(
@@ -84,12 +74,19 @@ internal sealed class VirtualminDirectory
         return reply.Succeeded ? VirtualminPanelVersion.Read(reply.Output) : null;
     }
 
-    private static VirtualminPanelException Refused(VirtualminCommand command)
-        => new(command.Program, VirtualminFailureKind.ReadRefused, message: "the panel refused the read");
-
     private async Task<VirtualminReply> SendReadAsync(VirtualminEndpoint endpoint, VirtualminCommand command, CancellationToken ct)
+        => (await SendReadAsync(endpoint, command, _ => false, ct).ConfigureAwait(false))!;
+
+    /// <summary>The reply; null where the refusal is the panel's "not there", and any other refusal raised.</summary>
+    private async Task<VirtualminReply?> SendReadAsync(
+        VirtualminEndpoint endpoint,
+        VirtualminCommand command,
+        Func<string?, bool> isNoMatch,
+        CancellationToken ct)
     {
         var reply = await _api.SendAsync(endpoint, command, ct).ConfigureAwait(false);
-        return reply.Succeeded ? reply : throw Refused(command);
+        return reply.Succeeded ? reply
+            : isNoMatch(reply.Error) ? null
+            : throw new VirtualminPanelException(command.Program, VirtualminFailureKind.ReadRefused, message: "the panel refused the read");
     }
 }
