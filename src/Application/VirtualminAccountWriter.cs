@@ -305,7 +305,7 @@ internal sealed class VirtualminAccountWriter
         // match a disk limit of 2,097,152. A match is dropped from the command; a null current
         // limit never matches, so every configured limit is sent. The multiply is done in long so
         // a large block count does not wrap.
-        var quotaBlocks = options.QuotaBlocks is { } quota && (long)quota * 1024 == diskLimitBytes ? null : options.QuotaBlocks;
+        var quotaBlocks = options.QuotaBlocks is { } quota && quota * VirtualminFigures.QuotaBlockBytes == diskLimitBytes ? null : options.QuotaBlocks;
         var bandwidthBytes = options.BandwidthBytes is { } bandwidth && bandwidth == bandwidthLimitBytes ? null : options.BandwidthBytes;
 
         // Nothing differs, so no call is made and Applied is false, which a same-plan change
