@@ -77,7 +77,7 @@ internal sealed class VirtualminAccountWriter
         => VirtualminAccess.RunAsync(
             server,
             endpoint => VirtualminDomainRules.TryNormalizeDomain(service.ProvisioningRef, out var domain)
-                ? run(endpoint, domain!)
+                ? run(endpoint, domain)
                 : Task.FromResult(PanelActionResult.Refused(PanelRefusalReason.InvalidDomainName)),
             PanelActionResult.Refused);
 
@@ -147,7 +147,7 @@ internal sealed class VirtualminAccountWriter
         var existing = await _directory.FindByUsernameAsync(endpoint, context.Username, ct).ConfigureAwait(false);
         if (existing is not null)
         {
-            return await OwnedWithLimitsAsync(endpoint, existing, domain!, options, ct).ConfigureAwait(false);
+            return await OwnedWithLimitsAsync(endpoint, existing, domain, options, ct).ConfigureAwait(false);
         }
 
         // A plan is resolved only for a new account; an existing one keeps its plan here.
@@ -159,7 +159,7 @@ internal sealed class VirtualminAccountWriter
 
         // An unusable contact address is left out rather than refusing the whole create.
         var contactEmail = VirtualminDomainRules.IsEmail(context.Client.Email) ? context.Client.Email : null;
-        var command = VirtualminCommands.CreateDomain(domain!, context.Username, context.Password, plan, contactEmail, context.Client.Name);
+        var command = VirtualminCommands.CreateDomain(domain, context.Username, context.Password, plan, contactEmail, context.Client.Name);
         var reply = await _api.SendAsync(endpoint, command, ct).ConfigureAwait(false);
 
         if (reply.Succeeded)
@@ -167,7 +167,7 @@ internal sealed class VirtualminAccountWriter
             // Null current limits force every configured limit onto the new account. If this call
             // is refused, the account still exists; a retried create finds it by username and
             // settles the limits there.
-            var cut = await ApplyLimitsAsync(endpoint, domain!, diskLimitBytes: null, bandwidthLimitBytes: null, options, ct)
+            var cut = await ApplyLimitsAsync(endpoint, domain, diskLimitBytes: null, bandwidthLimitBytes: null, options, ct)
                 .ConfigureAwait(false);
             if (cut.Refusal is { } refusal)
             {
@@ -178,10 +178,10 @@ internal sealed class VirtualminAccountWriter
             {
                 // Asking for a certificate is a courtesy added after the fact: the account is
                 // already hosted, and a CA having a bad day must not be reported as a failed provision.
-                await RequestCertificateAsync(endpoint, domain!, ct).ConfigureAwait(false);
+                await RequestCertificateAsync(endpoint, domain, ct).ConfigureAwait(false);
             }
 
-            return PanelCreateResult.Created(domain!, endpoint.ControlPanelUrl);
+            return PanelCreateResult.Created(domain, endpoint.ControlPanelUrl);
         }
 
         // Lost a race with another provision for the same customer: settle it instead of
@@ -191,7 +191,7 @@ internal sealed class VirtualminAccountWriter
         // The username is still free, so the refusal was real and is classified; an unrecognised
         // one throws instead of returning.
         return existing is not null
-            ? await OwnedWithLimitsAsync(endpoint, existing, domain!, options, ct).ConfigureAwait(false)
+            ? await OwnedWithLimitsAsync(endpoint, existing, domain, options, ct).ConfigureAwait(false)
             : PanelCreateResult.Refused(Refusal(reply, command));
     }
 

@@ -13,12 +13,11 @@ internal static class VirtualminDomainReader
     {
         // Usage figures are already bytes (factor 1). The disk limit is in blocks, so 500 becomes
         // 512000 bytes.
-        var usedBytes = VirtualminFigures.Figure(entry.First("server_byte_quota_used"), VirtualminFigures.SingleUnit, allowZero: true);
         return new VirtualminDomain(
             Name: entry.Name.ToLowerInvariant(),
             PlanName: entry.First("plan"),
             IsDisabled: IsOn(entry.First("disabled")),
-            DiskUsedBytes: usedBytes,
+            DiskUsedBytes: VirtualminFigures.Figure(entry.First("server_byte_quota_used"), VirtualminFigures.SingleUnit, allowZero: true),
             DiskLimitBytes: VirtualminFigures.Figure(entry.First("server_block_quota"), VirtualminFigures.QuotaBlockBytes, allowZero: false),
             BandwidthUsedBytes: VirtualminFigures.Figure(entry.First("bandwidth_byte_usage"), VirtualminFigures.SingleUnit, allowZero: true),
             BandwidthLimitBytes: VirtualminFigures.Figure(entry.First("bandwidth_byte_limit"), VirtualminFigures.SingleUnit, allowZero: false),

@@ -42,7 +42,7 @@ internal static class VirtualminDomainRules
     /// </summary>
     public static bool IsUsername(string? value) =>
         !string.IsNullOrEmpty(value)
-        && value!.Length <= MaxUsernameLength
+        && value.Length <= MaxUsernameLength
         && value[0] is >= 'a' and <= 'z' or '_'
         && value.All(ch =>
             ch is >= 'a' and <= 'z' or >= '0' and <= '9' or '_' or '-' or '.');

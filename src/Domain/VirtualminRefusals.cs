@@ -65,8 +65,7 @@ internal static class VirtualminRefusals
 
             // Every keyword must appear somewhere, in any case and any order, e.g. both "virtual
             // server" and "already exists".
-            bool lineUp = keywords.All(keyword => text.Contains(keyword, StringComparison.OrdinalIgnoreCase));
-            if (lineUp)
+            if (keywords.All(keyword => text.Contains(keyword, StringComparison.OrdinalIgnoreCase)))
             {
                 return reason;
             }
