@@ -167,9 +167,9 @@ internal sealed class VirtualminAccountWriter
             // Null current limits force every configured limit onto the new account. If this call
             // is refused, the account still exists; a retried create finds it by username and
             // settles the limits there.
-            var cut = await ApplyLimitsAsync(endpoint, domain, diskLimitBytes: null, bandwidthLimitBytes: null, options, ct)
+            var limits = await ApplyLimitsAsync(endpoint, domain, diskLimitBytes: null, bandwidthLimitBytes: null, options, ct)
                 .ConfigureAwait(false);
-            if (cut.Refusal is { } refusal)
+            if (limits.Refusal is { } refusal)
             {
                 return PanelCreateResult.Refused(refusal);
             }
