@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.Virtualmin.Domain;
 
 /// <summary>
-/// A Virtualmin API &lt;value&gt; element: a name, and one or more texts under each label. A repeated element folds into a
+/// One item of a Virtualmin API answer's <c>data</c> listing: a name, and one or more texts under each label. A repeated label folds into a
 /// list of texts.
 /// </summary>
 internal sealed record VirtualminEntry(string Name, IReadOnlyDictionary<string, IReadOnlyList<string>> Values)

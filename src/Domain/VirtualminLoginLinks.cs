@@ -1,6 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.Virtualmin.Domain;
 /// <summary>
-/// Picks the login link out of a <c>create-domain --external-login-link</c> run's output. A path is resolved against the
+/// Picks the login link out of a <c>create-login-link</c> run's output. A path is resolved against the
 /// panel; a full link is taken only when it points at the panel's own scheme, host and port and carries no user info.
 /// </summary>
 internal static class VirtualminLoginLinks

@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.Virtualmin.Domain;
 
 /// <summary>
-/// Reads the panel version out of a <c>get-software-version</c> answer.
+/// Reads the panel version out of an <c>info</c> answer.
 /// </summary>
 internal static class VirtualminPanelVersion
 {
